@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Pelbevio.Browser.Windows;
+
+public partial class App : Application
+{
+}
