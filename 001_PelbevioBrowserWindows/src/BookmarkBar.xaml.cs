@@ -71,7 +71,7 @@ public sealed partial class BookmarkBar : UserControl
 
         // The strip scrolls only along its own axis. The cross axis is disabled so tiles never
         // wrap or scroll sideways.
-        if (_placement == QuickLinksPlacement.Vertical)
+        if (_placement == QuickLinksPlacement.Left)
         {
             RootBorder.BorderThickness = new Thickness(0, 0, 1, 0);
             LinksScrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
@@ -133,7 +133,7 @@ public sealed partial class BookmarkBar : UserControl
             };
             AutomationProperties.SetName(itemBorder, $"{bookmark.Title} - Quick Link");
 
-            if (_placement == QuickLinksPlacement.Vertical)
+            if (_placement == QuickLinksPlacement.Left)
             {
                 itemBorder.HorizontalAlignment = HorizontalAlignment.Center;
                 itemBorder.Width = 40;
@@ -155,7 +155,7 @@ public sealed partial class BookmarkBar : UserControl
 
             // The icon sizes leave room inside the 4-pixel padding. A vertical tile has 32×32
             // space for a 26-pixel icon, and a horizontal tile has 28×24 for a 22-pixel one.
-            var size = _placement == QuickLinksPlacement.Vertical ? 26 : 22;
+            var size = _placement == QuickLinksPlacement.Left ? 26 : 22;
             var favicon = new Image
             {
                 Source = iconSource,
@@ -173,7 +173,7 @@ public sealed partial class BookmarkBar : UserControl
             var fallback = new TextBlock
             {
                 Text = GetFallbackText(bookmark),
-                FontSize = _placement == QuickLinksPlacement.Vertical ? 16 : 14,
+                FontSize = _placement == QuickLinksPlacement.Left ? 16 : 14,
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -317,6 +317,13 @@ public sealed partial class BookmarkBar : UserControl
     }
 
 
+    private static T? FindVisualParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element is not null and not T)
+            element = VisualTreeHelper.GetParent(element);
+        return element as T;
+    }
+
     private static string GetFallbackText(BookmarkEntry bookmark)
     {
         var firstLetter = bookmark.Url.IdnHost.FirstOrDefault(char.IsLetterOrDigit);
@@ -428,7 +435,7 @@ public sealed partial class BookmarkBar : UserControl
             // but passes 38 < 76, giving index 1.
             var bounds = child.TransformToAncestor(LinksPanel).TransformBounds(new Rect(0, 0, child.ActualWidth, child.ActualHeight));
             
-            if (_placement == QuickLinksPlacement.Vertical)
+            if (_placement == QuickLinksPlacement.Left)
             {
                 if (point.Y < bounds.Bottom)
                 {

@@ -28,11 +28,26 @@ internal sealed class BookmarkStore
             if (!File.Exists(_path))
                 return new BookmarkLibrary();
 
-            var document = JsonSerializer.Deserialize<BookmarkDocument>(File.ReadAllText(_path));
+            return new BookmarkLibrary(TryLoadFromJson(File.ReadAllText(_path)));
+        }
+        catch (Exception exception) when (
+            exception is IOException
+            or UnauthorizedAccessException)
+        {
+            return new BookmarkLibrary();
+        }
+    }
+
+    /// <summary>Null for anything but a bookmarks document of the current schema version.</summary>
+    public static BookmarkLibraryState? TryLoadFromJson(string json)
+    {
+        try
+        {
+            var document = JsonSerializer.Deserialize<BookmarkDocument>(json);
             // A document that is JSON null, or has any other schema version, yields an empty
             // library rather than a partial one.
             if (document?.SchemaVersion != CurrentSchemaVersion)
-                return new BookmarkLibrary();
+                return null;
 
             // Either list can still be null when the JSON omits it, despite the non-nullable
             // record types.
@@ -46,23 +61,41 @@ internal sealed class BookmarkStore
                 .Where(bookmark => bookmark is not null)
                 .Cast<BookmarkEntry>()
                 .ToArray();
-            return new BookmarkLibrary(new BookmarkLibraryState(folders, bookmarks));
+            return new BookmarkLibraryState(folders, bookmarks);
         }
-        catch (Exception exception) when (
-            exception is IOException
-            or JsonException
-            or UnauthorizedAccessException)
+        catch (JsonException)
         {
-            return new BookmarkLibrary();
+            return null;
         }
     }
 
-    public void Save(BookmarkLibrary library)
+    public void Save(BookmarkLibrary library) => Write(_path, library);
+
+    /// <summary>
+    /// Writes the same document as Save to the chosen path; false with the message on an I/O or
+    /// access error.
+    /// </summary>
+    public bool TryExport(string path, BookmarkLibrary library, out string error)
+    {
+        try
+        {
+            Write(path, library);
+            error = string.Empty;
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            error = exception.Message;
+            return false;
+        }
+    }
+
+    private static void Write(string path, BookmarkLibrary library)
     {
         ArgumentNullException.ThrowIfNull(library);
 
-        Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? throw new InvalidOperationException("Bookmarks directory is unavailable."));
-        var temporaryPath = $"{_path}.tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? throw new InvalidOperationException("Bookmarks directory is unavailable."));
+        var temporaryPath = $"{path}.tmp";
         var snapshot = library.Snapshot();
         var document = new BookmarkDocument(
             CurrentSchemaVersion,
@@ -78,7 +111,7 @@ internal sealed class BookmarkStore
         // interrupted write leaves the previous bookmarks file intact. A leftover .tmp is
         // overwritten on the next save.
         File.WriteAllText(temporaryPath, JsonSerializer.Serialize(document));
-        File.Move(temporaryPath, _path, overwrite: true);
+        File.Move(temporaryPath, path, overwrite: true);
     }
 
     private static BookmarkEntry? ToBookmark(EntryDocument entry)

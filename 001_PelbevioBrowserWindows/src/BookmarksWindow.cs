@@ -264,7 +264,7 @@ public sealed partial class BookmarksWindow : Window
         }
         if (MessageBox.Show(this, "Replace all bookmarks and Quick Links with the selected file?",
             "Import bookmarks", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        _library.Replace(imported);
+        _library.ReplaceWith(imported);
         if (!SaveChanges("The imported bookmarks could not be saved over the existing library.")) return;
         RefreshFolders();
     }

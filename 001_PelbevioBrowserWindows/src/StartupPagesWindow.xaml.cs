@@ -31,7 +31,7 @@ public partial class StartupPagesWindow : Window
     private void Add_Click(object sender, RoutedEventArgs e)
     {
         var input = OmniboxParser.Parse(AddressBox.Text);
-        if (input.Kind != OmniboxInputKind.Navigation || input.Uri is null || !OmniboxParser.IsAllowedBrowsingUri(input.Uri))
+        if (input.Kind != OmniboxInputKind.Url || input.Uri is null || !OmniboxParser.IsAllowedBrowsingUri(input.Uri))
         {
             ValidationText.Text = "Enter an HTTPS address.";
             return;

@@ -4,6 +4,20 @@ using System.Linq;
 
 namespace Pelbevio.Browser.Core;
 
+public sealed record BookmarkFolder(Guid Id, string Name, int Order);
+
+public sealed record BookmarkEntry(
+    Guid Id,
+    string Title,
+    Uri Url,
+    Guid? FolderId,
+    bool IsFavorite,
+    int? FavoriteOrder);
+
+public sealed record BookmarkLibraryState(
+    IReadOnlyList<BookmarkFolder> Folders,
+    IReadOnlyList<BookmarkEntry> Bookmarks);
+
 public sealed class BookmarkLibrary
 {
     private readonly List<BookmarkFolder> _folders;
