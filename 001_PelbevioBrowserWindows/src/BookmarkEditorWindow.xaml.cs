@@ -16,11 +16,13 @@ public sealed partial class BookmarkEditorWindow : Window
 
     private readonly BookmarkLibrary _library;
     private readonly BookmarkEntry? _existing;
+    private readonly Uri _url;
 
     public BookmarkEditorWindow(Window owner, BookmarkLibrary library, Uri url, string suggestedTitle)
     {
         Owner = owner;
         _library = library;
+        _url = url;
         // The URL match decides edit versus save mode: it sets the heading, prefills the name and
         // favourite flag, and shows Remove.
         _existing = library.FindByUrl(url);
@@ -81,6 +83,24 @@ public sealed partial class BookmarkEditorWindow : Window
             : null;
         IsFavorite = FavoriteChoice.IsChecked == true;
         DialogResult = true;
+    }
+
+    /// <summary>
+    /// Applies a confirmed result to the library: the bookmark as saved, or null when it was
+    /// removed.
+    /// </summary>
+    public BookmarkEntry? ApplyResult()
+    {
+        if (RemoveRequested)
+        {
+            _library.RemoveBookmark(_existing!.Id);
+            return null;
+        }
+
+        var folderId = FolderId;
+        // The folder must exist before AddOrUpdate so the bookmark can refer to its Id.
+        if (NewFolderName is { } newName) folderId = _library.CreateFolder(newName).Id;
+        return _library.AddOrUpdate(_url, BookmarkTitle, folderId, IsFavorite);
     }
 
     private void Remove_Click(object sender, RoutedEventArgs e)

@@ -194,9 +194,8 @@ public sealed partial class BookmarksWindow : Window
         if (SelectedBookmark is not { } bookmark) return;
         var editor = new BookmarkEditorWindow(this, _library, bookmark.Url, bookmark.Title);
         if (editor.ShowDialog() != true) return;
-        if (editor.RemoveRequested)
+        if (editor.ApplyResult() is not { } saved)
         {
-            _library.RemoveBookmark(bookmark.Id);
             // The list is refreshed whether or not the save worked, so it shows the in-memory
             // state.
             SaveChanges("The bookmark was removed in memory, but could not be saved.");
@@ -204,14 +203,10 @@ public sealed partial class BookmarksWindow : Window
             return;
         }
 
-        var folderId = editor.FolderId;
-        // The folder must exist before AddOrUpdate so the bookmark can refer to its Id.
-        if (editor.NewFolderName is { } newName) folderId = _library.CreateFolder(newName).Id;
-        var saved = _library.AddOrUpdate(bookmark.Url, editor.BookmarkTitle, folderId, editor.IsFavorite);
         SaveChanges("The bookmark was edited in memory, but could not be saved.");
         // Stays on All if that was the view; otherwise switches to the bookmark's folder, or to
-        // Unfiled when folderId is null.
-        RefreshFolders(folderId, selectAll: SelectedFolder?.IsAll ?? true);
+        // Unfiled when its FolderId is null.
+        RefreshFolders(saved.FolderId, selectAll: SelectedFolder?.IsAll ?? true);
         RefreshBookmarks(saved.Id);
     }
 
@@ -254,7 +249,7 @@ public sealed partial class BookmarksWindow : Window
             MessageBox.Show(this, exception.Message, "Could not import bookmarks", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-        // The file is parsed before the confirmation, so an unusable file never offers to replace
+        // The file is parsed before the preview, so an unusable file never offers to merge into
         // the library.
         if (BookmarkStore.TryLoadFromJson(json) is not { } imported)
         {
@@ -262,10 +257,10 @@ public sealed partial class BookmarksWindow : Window
                 MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-        if (MessageBox.Show(this, "Replace all bookmarks and Quick Links with the selected file?",
-            "Import bookmarks", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        _library.ReplaceWith(imported);
-        if (!SaveChanges("The imported bookmarks could not be saved over the existing library.")) return;
+        var plan = _library.PlanImport(imported);
+        if (new BookmarkImportPreviewWindow(this, plan, Path.GetFileName(dialog.FileName)).ShowDialog() != true) return;
+        _library.ReplaceWith(plan.MergedState);
+        if (!SaveChanges("The imported bookmarks were merged in memory, but could not be saved.")) return;
         RefreshFolders();
     }
 

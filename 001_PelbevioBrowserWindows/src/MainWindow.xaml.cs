@@ -18,6 +18,9 @@ public sealed partial class MainWindow : Window
     private readonly LocalSettingsStore _settingsStore = new();
     private readonly SearchGatewayPolicy _searchGateway = new(SearchNavigationPolicy.DefaultPelbevioOrigin);
     private readonly ContextualPromotionEngine _promotions = new();
+    private readonly BookmarkStore _bookmarkStore = new();
+    private readonly FaviconCache _favicons = new();
+    private readonly BookmarkLibrary _library;
     private readonly List<Action> _settingChecks = [];
     private BrowserPreferences _preferences;
     private InternalPromotion? _promotion;
@@ -25,6 +28,7 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         _preferences = _settingsStore.Load();
+        _library = _bookmarkStore.Load();
         InitializeComponent();
         BuildSettingsMenu();
         ApplyPreferences();
@@ -78,6 +82,7 @@ public sealed partial class MainWindow : Window
                 }
 
                 view.CoreWebView2.DocumentTitleChanged += (_, _) => UpdatePage(tab);
+                view.CoreWebView2.FaviconChanged += (_, _) => StoreFavicon(view.CoreWebView2);
             };
             tab.Host.Children.Add(view);
             tab.View = view;
@@ -116,6 +121,13 @@ public sealed partial class MainWindow : Window
         if (tab.View is not { } view) return;
         tab.Lifecycle.UpdatePage(view.Source, view.CoreWebView2?.DocumentTitle);
         tab.SetDisplayTitle(tab.Lifecycle.Title);
+    }
+
+    private async void StoreFavicon(CoreWebView2 core)
+    {
+        if (!Uri.TryCreate(core.Source, UriKind.Absolute, out var pageUri)) return;
+        using var icon = await core.GetFaviconAsync(CoreWebView2FaviconImageFormat.Png);
+        if (await _favicons.StoreAsync(pageUri, icon)) RefreshQuickLinks();
     }
 
     private void ShowAddress(BrowserTab tab) =>
@@ -194,6 +206,58 @@ public sealed partial class MainWindow : Window
     private void Forward_Click(object sender, RoutedEventArgs e) => ActiveTab.View?.CoreWebView2?.GoForward();
 
     private void Reload_Click(object sender, RoutedEventArgs e) => ActiveTab.View?.CoreWebView2?.Reload();
+
+    private void Bookmark_Click(object sender, RoutedEventArgs e)
+    {
+        if (ActiveTab.Lifecycle.LastCommittedUri is not { } uri) return;
+        var editor = new BookmarkEditorWindow(this, _library, uri, ActiveTab.Lifecycle.Title);
+        if (editor.ShowDialog() != true) return;
+        editor.ApplyResult();
+        SaveBookmarks();
+    }
+
+    private void QuickLink_Click(object sender, RoutedEventArgs e)
+    {
+        if (ActiveTab.Lifecycle.LastCommittedUri is not { } uri) return;
+        _library.ToggleQuickLink(uri, ActiveTab.Lifecycle.Title);
+        SaveBookmarks();
+    }
+
+    private void Bookmarks_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new BookmarksWindow(this, _library, _bookmarkStore);
+        window.ShowDialog();
+        RefreshQuickLinks();
+        if (window.NavigateUri is { } uri) Navigate(ActiveTab, uri);
+    }
+
+    private void QuickLinks_NavigateRequested(object? sender, BookmarkNavigateEventArgs e) =>
+        Navigate(ActiveTab, e.Bookmark.Url);
+
+    private void QuickLinks_MoveRequested(object? sender, BookmarkMoveEventArgs e)
+    {
+        _library.ReorderFavorite(e.BookmarkId, e.TargetIndex);
+        SaveBookmarks();
+    }
+
+    private void QuickLinks_RemoveRequested(object? sender, BookmarkNavigateEventArgs e)
+    {
+        _library.SetFavorite(e.Bookmark.Id, false);
+        SaveBookmarks();
+    }
+
+    private void SaveBookmarks()
+    {
+        SaveOrShow(() => _bookmarkStore.Save(_library), "Could not save bookmarks");
+        RefreshQuickLinks();
+    }
+
+    private void RefreshQuickLinks()
+    {
+        QuickLinks.Visibility = _preferences.QuickLinksVisible ? Visibility.Visible : Visibility.Collapsed;
+        DockPanel.SetDock(QuickLinks, _preferences.QuickLinksPlacement == QuickLinksPlacement.Top ? Dock.Top : Dock.Left);
+        QuickLinks.SetState(_library.Favorites, _favicons, _preferences.QuickLinksPlacement, _preferences.QuickLinksLocked);
+    }
 
     private void MemoryUse_Click(object sender, RoutedEventArgs e)
     {
@@ -286,21 +350,25 @@ public sealed partial class MainWindow : Window
         return item;
     }
 
-    /// <summary>A change that can't be saved is shown, and still holds for this session.</summary>
     private void ChangePreferences(BrowserPreferences preferences)
     {
         _preferences = preferences;
+        SaveOrShow(() => _settingsStore.Save(preferences), "Could not save settings");
+        ApplyPreferences();
+    }
+
+    /// <summary>A change that can't be saved is shown, and still holds for this session.</summary>
+    private void SaveOrShow(Action save, string caption)
+    {
         try
         {
-            _settingsStore.Save(preferences);
+            save();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            MessageBox.Show(this, "The setting holds for now, but could not be saved.\n\n" + exception.Message,
-                "Could not save settings", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, "The change holds for now, but could not be saved.\n\n" + exception.Message,
+                caption, MessageBoxButton.OK, MessageBoxImage.Error);
         }
-
-        ApplyPreferences();
     }
 
     private void ApplyPreferences()
@@ -309,5 +377,6 @@ public sealed partial class MainWindow : Window
         foreach (var tab in OpenTabs.Where(tab => tab.View is not null))
             tab.View!.ZoomFactor = _preferences.PageZoomPercent / 100.0;
         foreach (var check in _settingChecks) check();
+        RefreshQuickLinks();
     }
 }

@@ -260,6 +260,75 @@ public sealed class BookmarkLibrary
         }
     }
 
+    /// <summary>
+    /// Plans merging imported bookmarks into this library, which stays unchanged. A bookmark this
+    /// library would not keep is rejected, and one whose address is already held, here or earlier in
+    /// the import, is a duplicate. The rest go into the folder of the same name (trimmed, ignoring
+    /// case), or a new one placed after the others; favourites go after the current ones.
+    /// </summary>
+    public BookmarkImportPlan PlanImport(BookmarkLibraryState imported)
+    {
+        ArgumentNullException.ThrowIfNull(imported);
+        var folders = _folders.ToList();
+        var bookmarks = _bookmarks.ToList();
+        var addresses = _bookmarks.Select(static bookmark => bookmark.Url.AbsoluteUri).ToHashSet(StringComparer.Ordinal);
+        var importedFolderNames = (imported.Folders ?? [])
+            .GroupBy(static folder => folder.Id)
+            .ToDictionary(static group => group.Key, static group => group.First().Name?.Trim());
+        var notices = new List<string>();
+        var nextFavoriteOrder = NextFavoriteOrder();
+        int addedBookmarks = 0, addedFolders = 0, duplicates = 0, rejected = 0;
+
+        foreach (var bookmark in imported.Bookmarks ?? [])
+        {
+            if (!IsValidBookmark(bookmark))
+            {
+                rejected++;
+                notices.Add($"Not imported: {bookmark.Url} is not a permitted address.");
+                continue;
+            }
+
+            if (!addresses.Add(bookmark.Url.AbsoluteUri))
+            {
+                duplicates++;
+                continue;
+            }
+
+            Guid? folderId = null;
+            if (bookmark.FolderId is { } importedFolderId &&
+                importedFolderNames.GetValueOrDefault(importedFolderId) is { Length: > 0 } folderName)
+            {
+                var folder = folders.FirstOrDefault(folder =>
+                    string.Equals(folder.Name, folderName, StringComparison.OrdinalIgnoreCase));
+                if (folder is null)
+                {
+                    folder = new BookmarkFolder(Guid.NewGuid(), folderName, folders.Count);
+                    folders.Add(folder);
+                    addedFolders++;
+                }
+
+                folderId = folder.Id;
+            }
+
+            bookmarks.Add(new BookmarkEntry(
+                Guid.NewGuid(),
+                NormalizeTitle(bookmark.Title, bookmark.Url),
+                bookmark.Url,
+                folderId,
+                bookmark.IsFavorite,
+                bookmark.IsFavorite ? nextFavoriteOrder++ : null));
+            addedBookmarks++;
+        }
+
+        return new BookmarkImportPlan(
+            new BookmarkLibraryState(folders, bookmarks),
+            addedBookmarks,
+            addedFolders,
+            duplicates,
+            rejected,
+            notices);
+    }
+
     private static bool IsValidBookmark(BookmarkEntry bookmark) =>
         bookmark.Id != Guid.Empty &&
         bookmark.Url?.IsAbsoluteUri == true &&
