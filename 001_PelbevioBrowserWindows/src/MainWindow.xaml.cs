@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,6 +22,10 @@ public sealed partial class MainWindow : Window
     private readonly BookmarkStore _bookmarkStore = new();
     private readonly FaviconCache _favicons = new();
     private readonly BookmarkLibrary _library;
+    private readonly HistoryStore _historyStore = new();
+    private readonly BrowsingHistory _history;
+    private readonly SessionStore _sessionStore = new();
+    private readonly StartupPagesStore _startupPagesStore = new();
     private readonly List<Action> _settingChecks = [];
     private BrowserPreferences _preferences;
     private InternalPromotion? _promotion;
@@ -29,10 +34,22 @@ public sealed partial class MainWindow : Window
     {
         _preferences = _settingsStore.Load();
         _library = _bookmarkStore.Load();
+        _history = _historyStore.Load();
         InitializeComponent();
         BuildSettingsMenu();
         ApplyPreferences();
-        AddTab();
+
+        // The startup mode decides the first tabs; where it gives none, one new tab opens.
+        var startTabs = _preferences.StartupMode switch
+        {
+            StartupMode.RestorePreviousSession => _sessionStore.Load(),
+            StartupMode.SpecificPages => new BrowserSessionState(
+                _startupPagesStore.Load().Pages.Select(page => new SessionTabState(page, string.Empty)).ToArray(), 0),
+            _ => BrowserSessionState.Empty,
+        };
+        foreach (var saved in startTabs.Tabs) AddTab(saved.Uri, saved.Title);
+        if (Tabs.Items.Count == 0) AddTab();
+        else Tabs.SelectedIndex = startTabs.ActiveIndex;
 
         // Idle tabs are checked once a minute; ShouldHibernate decides with its default idle time.
         var sleepTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
@@ -48,13 +65,16 @@ public sealed partial class MainWindow : Window
 
     private BrowserTab ActiveTab => (BrowserTab)((TabItem)Tabs.SelectedItem).Tag;
 
-    private BrowserTab AddTab()
+    /// <summary>A tab without an address opens blank, showing the title it is given.</summary>
+    private void AddTab(Uri? uri = null, string? title = null)
     {
         var tab = new BrowserTab(Environment.TickCount64);
         tab.CloseButton.Click += (_, _) => CloseTab(tab);
+        tab.Lifecycle.UpdatePage(uri, title);
+        tab.SetDisplayTitle(tab.Lifecycle.Title);
         Tabs.Items.Add(tab.Item);
         Tabs.SelectedItem = tab.Item;
-        return tab;
+        if (uri is not null) Navigate(tab, uri);
     }
 
     private void CloseTab(BrowserTab tab)
@@ -114,6 +134,18 @@ public sealed partial class MainWindow : Window
     {
         UpdatePage(tab);
         if (tab.Item.IsSelected) ShowAddress(tab);
+        if (!e.IsSuccess || !_preferences.HistoryEnabled || tab.Lifecycle.LastCommittedUri is not { } uri ||
+            !OmniboxParser.IsAllowedBrowsingUri(uri)) return;
+
+        _history.AddVisit(uri, tab.Lifecycle.Title, DateTimeOffset.UtcNow);
+        try
+        {
+            _historyStore.Save(_history);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // The visit stays in memory; a history file that can't be written does not stop browsing.
+        }
     }
 
     private void UpdatePage(BrowserTab tab)
@@ -231,6 +263,37 @@ public sealed partial class MainWindow : Window
         if (window.NavigateUri is { } uri) Navigate(ActiveTab, uri);
     }
 
+    private void History_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new HistoryWindow(this, _history, _historyStore);
+        if (window.ShowDialog() == true && window.NavigateUri is { } uri) Navigate(ActiveTab, uri);
+    }
+
+    private void StartupPages_Click(object sender, RoutedEventArgs e)
+    {
+        var openTabs = OpenTabs
+            .Select(tab => tab.Lifecycle.LastCommittedUri)
+            .OfType<Uri>()
+            .Where(OmniboxParser.IsAllowedBrowsingUri)
+            .ToArray();
+        new StartupPagesWindow(this, _startupPagesStore.Load(), _startupPagesStore, openTabs).ShowDialog();
+    }
+
+    /// <summary>With RestorePreviousSession the open tabs are saved; otherwise no old session stays.</summary>
+    private void Window_Closing(object? sender, CancelEventArgs e)
+    {
+        if (_preferences.StartupMode != StartupMode.RestorePreviousSession)
+        {
+            SaveOrShow(_sessionStore.Clear, "Could not clear the saved session");
+            return;
+        }
+
+        var tabs = OpenTabs
+            .Select(tab => new SessionTabState(tab.Lifecycle.LastCommittedUri, tab.Lifecycle.Title))
+            .ToArray();
+        SaveOrShow(() => _sessionStore.Save(new BrowserSessionState(tabs, Tabs.SelectedIndex)), "Could not save the session");
+    }
+
     private void QuickLinks_NavigateRequested(object? sender, BookmarkNavigateEventArgs e) =>
         Navigate(ActiveTab, e.Bookmark.Url);
 
@@ -306,10 +369,14 @@ public sealed partial class MainWindow : Window
             ("Left", QuickLinksPlacement.Left), ("Top", QuickLinksPlacement.Top));
         AddToggle("Lock Quick Links", p => p.QuickLinksLocked, (p, value) => p with { QuickLinksLocked = value });
         AddToggle("Keep history", p => p.HistoryEnabled, (p, value) => p with { HistoryEnabled = value });
-        AddChoices("On startup", p => p.StartupMode, (p, value) => p with { StartupMode = value },
+        var startup = AddChoices("On startup", p => p.StartupMode, (p, value) => p with { StartupMode = value },
             ("Open a new tab", StartupMode.NewTab),
             ("Restore the previous session", StartupMode.RestorePreviousSession),
             ("Open specific pages", StartupMode.SpecificPages));
+        var startupPages = new MenuItem { Header = "Startup pages…" };
+        startupPages.Click += StartupPages_Click;
+        startup.Items.Add(new Separator());
+        startup.Items.Add(startupPages);
         AddChoices("Search engine", p => p.SearchEngine, (p, value) => p with { SearchEngine = value },
             ("Pelbevio", SearchEnginePreference.Pelbevio), ("Brave", SearchEnginePreference.Brave));
     }
@@ -357,7 +424,7 @@ public sealed partial class MainWindow : Window
         ApplyPreferences();
     }
 
-    /// <summary>A change that can't be saved is shown, and still holds for this session.</summary>
+    /// <summary>An I/O or access error is shown; what changed in memory still holds.</summary>
     private void SaveOrShow(Action save, string caption)
     {
         try
@@ -366,8 +433,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            MessageBox.Show(this, "The change holds for now, but could not be saved.\n\n" + exception.Message,
-                caption, MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, exception.Message, caption, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
