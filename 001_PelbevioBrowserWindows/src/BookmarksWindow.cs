@@ -137,7 +137,7 @@ public sealed partial class BookmarksWindow : Window
         try
         {
             var folder = _library.CreateFolder(FolderNameBox.Text);
-            if (!SaveChanges("The folder was created in memory, but could not be saved.")) return;
+            SaveChanges("The folder was created in memory, but could not be saved.");
             RefreshFolders(folder.Id, selectAll: false);
             FolderNameBox.Clear();
         }
@@ -154,7 +154,7 @@ public sealed partial class BookmarksWindow : Window
         try
         {
             _library.RenameFolder(id, FolderNameBox.Text);
-            if (!SaveChanges("The folder was renamed in memory, but could not be saved.")) return;
+            SaveChanges("The folder was renamed in memory, but could not be saved.");
             RefreshFolders(id, selectAll: false);
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
@@ -170,7 +170,7 @@ public sealed partial class BookmarksWindow : Window
             "Delete folder", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         _library.DeleteFolder(id);
-        if (!SaveChanges("The folder was deleted in memory, but could not be saved.")) return;
+        SaveChanges("The folder was deleted in memory, but could not be saved.");
         // No folder id is passed, so the view falls back to Unfiled.
         RefreshFolders(selectAll: false);
     }
@@ -260,7 +260,7 @@ public sealed partial class BookmarksWindow : Window
         var plan = _library.PlanImport(imported);
         if (new BookmarkImportPreviewWindow(this, plan, Path.GetFileName(dialog.FileName)).ShowDialog() != true) return;
         _library.ReplaceWith(plan.MergedState);
-        if (!SaveChanges("The imported bookmarks were merged in memory, but could not be saved.")) return;
+        SaveChanges("The imported bookmarks were merged in memory, but could not be saved.");
         RefreshFolders();
     }
 
