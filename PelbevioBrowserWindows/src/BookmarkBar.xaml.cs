@@ -202,8 +202,7 @@ public sealed partial class BookmarkBar : UserControl
 
             itemBorder.Child = content;
 
-            var contextMenu = CreateContextMenu(bookmark, index);
-            itemBorder.ContextMenu = contextMenu;
+            itemBorder.ContextMenu = CreateContextMenu(bookmark, index);
 
             removeButton.Click += (_, e) =>
             {
@@ -217,9 +216,9 @@ public sealed partial class BookmarkBar : UserControl
                 // Preview events reach the tile before its remove button. A press on the button is
                 // skipped so that it records no drag start, and its release neither navigates nor
                 // drags.
-                if (e.OriginalSource is System.Windows.DependencyObject dep)
+                if (e.OriginalSource is DependencyObject source)
                 {
-                    var button = FindVisualParent<Button>(dep);
+                    var button = FindVisualParent<Button>(source);
                     if (button == removeButton)
                         return;
                 }

@@ -240,7 +240,7 @@ public sealed partial class BookmarksWindow : Window
 
     private void ImportBookmarks_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Pelbevio bookmarks|*.json" };
+        var dialog = new OpenFileDialog { Filter = "Pelbevio bookmarks|*.json" };
         if (dialog.ShowDialog(this) != true) return;
         string json;
         try { json = File.ReadAllText(dialog.FileName); }
@@ -266,7 +266,7 @@ public sealed partial class BookmarksWindow : Window
 
     private void ExportBookmarks_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Pelbevio bookmarks|*.json", FileName = "pelbevio-bookmarks.json" };
+        var dialog = new SaveFileDialog { Filter = "Pelbevio bookmarks|*.json", FileName = "pelbevio-bookmarks.json" };
         if (dialog.ShowDialog(this) != true) return;
         if (!_store.TryExport(dialog.FileName, _library, out var error))
             MessageBox.Show(this, error, "Could not export bookmarks", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -34,10 +34,10 @@ internal sealed class LocalSettingsStore
             bool quickLinksLocked = raw?.QuickLinksLocked ?? true;
             bool historyEnabled = raw?.HistoryEnabled ?? false;
             StartupMode startupMode = StartupModeCodec.ParseOrDefault(raw?.StartupMode);
-            SearchEnginePreference searchEngineCode = SearchEnginePreferenceCodec.ParseOrDefault(raw?.SearchEngine);
+            SearchEnginePreference searchEngine = SearchEnginePreferenceCodec.ParseOrDefault(raw?.SearchEngine);
             return new BrowserPreferences(
                 cause, theme, zoom, reducedMotion, highContrast,
-                quickLinksVisible, quickLinksPlacement, quickLinksLocked, historyEnabled, startupMode, searchEngineCode);
+                quickLinksVisible, quickLinksPlacement, quickLinksLocked, historyEnabled, startupMode, searchEngine);
         }
         catch (Exception exception) when (
             exception is IOException or JsonException or UnauthorizedAccessException)
