@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
         var sleepTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         sleepTimer.Tick += (_, _) =>
         {
-            foreach (var tab in OpenTabs.Where(tab => tab.Lifecycle.ShouldHibernate(Environment.TickCount64, 1000)))
+            foreach (var tab in OpenTabs.Where(tab => tab.Lifecycle.ShouldHibernate(Environment.TickCount64, TimeSpan.MillisecondsPerSecond)))
                 Hibernate(tab);
         };
         sleepTimer.Start();
